@@ -91,6 +91,18 @@ namespace Solnovio.FennoBex
       CreateUdpClient(_com);
     }
 
+    /// <summary>
+    /// Closes the UDP clients, so that another communicator can bind the port, then the base.
+    /// </summary>
+    public new void Dispose()
+    {
+      if (_wcSend != null)
+        _wcSend.Close();
+      if (_wcReceive != null)
+        _wcReceive.Close();
+      base.Dispose();
+    }
+
     protected override void SendMessage(KbTerminalMessage msgInfo)
     {
       SendMessage(msgInfo, 2000);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using System.Data;
-using ASOL.PlatformTools;
 using System.Globalization;
 using Solnovio.ExcelProvider;
 

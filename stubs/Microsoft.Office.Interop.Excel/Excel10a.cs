@@ -7,7 +7,7 @@ namespace Microsoft.Office.Interop.Excel
   /// <summary>
   /// The Excel Range object.
   /// </summary>
-  [ComImport, Guid("00020846-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch), TypeIdentifier]
+  [ComImport, Guid("00020846-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
   public interface Range
   {
     //
@@ -21,7 +21,7 @@ namespace Microsoft.Office.Interop.Excel
     //     Returns or sets the indexed element of a collection. Is the default member of the
     //     collection.
     [IndexerName("_Default"), DispId(0)]
-    object this[[In, Optional, MarshalAs(UnmanagedType.Struct)] object RowIndex, [In, Optional, MarshalAs(UnmanagedType.Struct)] object ColumnIndex]
+    dynamic this[[In, Optional, MarshalAs(UnmanagedType.Struct)] object RowIndex, [In, Optional, MarshalAs(UnmanagedType.Struct)] object ColumnIndex]
     {
       // PreserveSig with InternalCall leaves the call to COM through IDispatch, using DispId 0,
       // the default member.
@@ -84,7 +84,7 @@ namespace Microsoft.Office.Interop.Excel
     // Summary:
     //     Returns or sets the value with no formatting. Read/write.
     [DispId(0x56c)]
-    object Value2
+    dynamic Value2
     {
       // Value2 returns dates and currency as plain doubles, with no formatting applied.
       [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall), DispId(0x56c)]
@@ -99,7 +99,6 @@ namespace Microsoft.Office.Interop.Excel
   /// <summary>
   /// Excel XlDeleteShiftDirection enumeration from Excel.
   /// </summary>
-  [TypeIdentifier("00020813-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Excel.XlDeleteShiftDirection")]
   public enum XlDeleteShiftDirection
   {
     /// <summary>
@@ -113,7 +112,6 @@ namespace Microsoft.Office.Interop.Excel
   /// <summary>
   /// Excel XlInserShiftDirection enumeration from Excel.
   /// </summary>
-  [TypeIdentifier("00020813-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Excel.XlInsertShiftDirection")]
   public enum XlInsertShiftDirection
   {
     /// <summary>
