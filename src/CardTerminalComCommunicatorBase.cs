@@ -64,8 +64,9 @@ namespace Solnovio.FennoBex
             set { _ecrId = value; }
         }
         /// <summary>
-        /// The port settings are set and the port is opened here, so a caller's Logging, LogPath
-        /// and LoggingPeriod set after construction never create a log file.
+        /// The port settings are set and the port is opened here. Logging, LogPath and
+        /// LoggingPeriod set after construction take effect: the log file is prepared at the first
+        /// log entry.
         /// </summary>
         public CardTerminalComCommunicatorBase(string comAddress)
         {
@@ -98,9 +99,9 @@ namespace Solnovio.FennoBex
 
             _logging = logging;
 
-            // An empty logPath keeps the default "cslog" folder under the application base
-            // directory. A null logPath is not empty, so it replaces the default.
-            if (logPath != string.Empty)
+            // An empty or null logPath keeps the default "cslog" folder under the application base
+            // directory.
+            if (!string.IsNullOrEmpty(logPath))
                 _logPath = logPath;
 
             _logPeriod = logPeriod;
@@ -123,7 +124,7 @@ namespace Solnovio.FennoBex
 
             _logging = logging;
 
-            if (logPath != string.Empty)
+            if (!string.IsNullOrEmpty(logPath))
                 _logPath = logPath;
 
             _logPeriod = logPeriod;
@@ -156,8 +157,7 @@ namespace Solnovio.FennoBex
                 _port.DiscardOutBuffer();
                 _port.Close();
             }
-            // This assumes PrepareLogFile ran. If Logging was switched on after construction,
-            // _logWriter is still null here.
+            // WriteLog prepares the log file when Logging was switched on after construction.
             if (_logging != Logging.None)
             {
                 WriteLog(string.Format("Communicator closed for port {0}.", _com), LogEntryType.Info);
@@ -254,6 +254,8 @@ namespace Solnovio.FennoBex
             if (_logging == Logging.None)
                 return;
 
+            if (_logWriter == null)
+                PrepareLogFile();
 
             _logWriter.WriteLine(string.Format("{0} ({1}): {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), type, message));
             if (type == LogEntryType.Error)

@@ -216,8 +216,8 @@ namespace Solnovio.FennoBex
             else
                 message += "      ";
 
-            // Amounts become 12 digits in minor units. For example, 12.5 becomes "0000000000.50"
-            // and then "000000000050". Both separators are removed so any culture's decimal mark
+            // Amounts become 12 digits in minor units. For example, 12.5 becomes "0000000012.50"
+            // and then "000000001250". Both separators are removed so any culture's decimal mark
             // drops out.
             message += tranInfo.TransactionAmount.ToString("0000000000.00").Replace(".",string.Empty).Replace(",",string.Empty);
             message += tranInfo.CashBackAmount.ToString("0000000000.00").Replace(".", string.Empty).Replace(",", string.Empty);
