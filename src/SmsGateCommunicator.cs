@@ -573,6 +573,9 @@ namespace Solnovio.FennoBex
             messages = GetShortMessages(SmsStatus.Unsent);
             for (int i = 0; i < messages.Count; i++)
                 DeleteShortMessage(messages[i].Index);
+            // With 0 there is no limit, and every read message stays.
+            if (_config.NumberOfMassgesInMem == 0)
+                return;
             messages = GetShortMessages(SmsStatus.RecievedRead);
             // This keeps the newest NumberOfMassgesInMem read messages, because the list is sorted
             // oldest first; received unread messages are never deleted.

@@ -40,7 +40,7 @@ namespace Solnovio.FennoBex {
 
         /// <summary>
         /// Used by DeleteOldMessages as the number of newest read messages to keep; with 0, every
-        /// read message is deleted.
+        /// read message is kept.
         /// </summary>
         private int _maxMesgInMem = 0;
         
