@@ -179,11 +179,12 @@ namespace Solnovio.FennoBex.Tests
 
     public class KbTerminalMessageTests
     {
-        private static readonly Encoding Latin2 = Encoding.GetEncoding(28592);
+        private static readonly Encoding Latin2;
 
         static KbTerminalMessageTests()
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            Latin2 = Encoding.GetEncoding(28592);
         }
 
         private static byte[] Frame(string header, string data)
