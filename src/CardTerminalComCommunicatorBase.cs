@@ -36,7 +36,7 @@ namespace Solnovio.FennoBex
             set { _logging = value; }
         }
 
-        protected string _logPath = AppDomain.CurrentDomain.BaseDirectory + "\\cslog";
+        protected string _logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cslog");
         public string LogPath
         {
             get { return _logPath; }
@@ -207,11 +207,7 @@ namespace Solnovio.FennoBex
                 Directory.CreateDirectory(_logPath);
 
 
-            _logFile = _logPath;
-            if (!_logFile.EndsWith("\\"))
-                _logFile += "\\";
-
-            _logFile += "ino_cs_terminal_com_log";
+            _logFile = Path.Combine(_logPath, "ino_cs_terminal_com_log");
 
             switch (_logPeriod)
             {

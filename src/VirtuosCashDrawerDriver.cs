@@ -191,11 +191,7 @@ namespace Solnovio.FennoBex
             if (!Directory.Exists(_config.LogPath))
                 Directory.CreateDirectory(_config.LogPath);
 
-            string logFile = _config.LogPath;
-            if (!logFile.EndsWith("\\"))
-                logFile += "\\";
-
-            logFile += "ino_cash_drawer_com_log";
+            string logFile = Path.Combine(_config.LogPath, "ino_cash_drawer_com_log");
 
             switch (_config.LoggingPeriod)
             {

@@ -12,17 +12,16 @@ namespace Solnovio.FennoBex.Tests
         public void Dispose()
         {
             _device.Dispose();
-            File.Delete(LogFile);
             if (Directory.Exists(_logPath))
-                Directory.Delete(_logPath);
+                Directory.Delete(_logPath, true);
         }
 
         /// <summary>
-        /// The daily log file as the communicator names it (its backslash is part of the name here).
+        /// The daily log file inside the log folder.
         /// </summary>
         private string LogFile
         {
-            get { return _logPath + "\\ino_cs_terminal_com_log" + DateTime.Now.ToString("_yyyyMMdd") + ".log"; }
+            get { return Path.Combine(_logPath, "ino_cs_terminal_com_log" + DateTime.Now.ToString("_yyyyMMdd") + ".log"); }
         }
 
         private string LogText
@@ -92,7 +91,7 @@ namespace Solnovio.FennoBex.Tests
 
             // A null path keeps the default folder.
             new CsIngenicoComCommunicator(_device.Port, Logging.All, null, LoggingPeriod.None).Dispose();
-            Assert.True(File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\cslog\\ino_cs_terminal_com_log.log"));
+            Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cslog", "ino_cs_terminal_com_log.log")));
         }
     }
 }

@@ -35,7 +35,7 @@ namespace Solnovio.FennoBex.Tests
         public void Failing_port_is_reported_and_logged(Logging logging, bool requestLogged)
         {
             string logPath = Path.Combine(Path.GetTempPath(), "fennobex-drawer-" + Guid.NewGuid().ToString("N"));
-            string logFile = logPath + "\\ino_cash_drawer_com_log" + DateTime.Now.ToString("_yyyyMMdd") + ".log";
+            string logFile = Path.Combine(logPath, "ino_cash_drawer_com_log" + DateTime.Now.ToString("_yyyyMMdd") + ".log");
             CashDrawer_EventInfo info;
             using (VirtuosCashDrawerDriver driver = new VirtuosCashDrawerDriver(
                 new CashDrawerConfig() { Port = "COM_NONE", Logging = logging, LoggingPeriod = LoggingPeriod.Daily, LogPath = logPath }))
