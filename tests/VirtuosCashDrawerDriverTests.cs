@@ -1,32 +1,60 @@
 using System;
+using System.Diagnostics;
 using System.IO;
-using System.IO.Ports;
+using System.Threading;
 using Xunit;
 
 namespace Solnovio.FennoBex.Tests
 {
     public class VirtuosCashDrawerDriverTests
     {
-        [Fact]
-        public void Opening_reaches_the_drawer_without_waiting_for_the_lid()
+        /// <summary>
+        /// The drawer stand-in on COM6, its lid the file that the preloaded carrier-detect library
+        /// reads (tests/carrier-detect.runsettings).
+        /// </summary>
+        private static SerialDevice Drawer()
         {
-            using (SerialDevice pair = new SerialDevice("COM6", "pty,raw,echo=0,link=COM6.drawer"))
-            using (SerialPort drawer = new SerialPort("COM6.drawer") { ReadTimeout = 5000 })
-            using (VirtuosCashDrawerDriver driver = new VirtuosCashDrawerDriver(new CashDrawerConfig() { Port = pair.Port }))
-            {
-                drawer.Open();
+            string lid = Environment.GetEnvironmentVariable("CARRIER_DETECT_FILE");
+            File.Delete(lid);
+            SerialDevice device = SerialDevice.StandIn("COM6", "drawer " + lid + " --open-seconds 2");
+            for (int i = 0; i < 50 && !File.Exists(lid); i++)
+                Thread.Sleep(100);
+            return device;
+        }
 
+        [Fact]
+        public void Opening_waits_until_the_lid_is_shut()
+        {
+            using (SerialDevice device = Drawer())
+            using (VirtuosCashDrawerDriver driver = new VirtuosCashDrawerDriver(new CashDrawerConfig() { Port = device.Port }))
+            {
+                CashDrawer_EventInfo info = driver.OpenDrawer();
+
+                Assert.False(info.ExceptionOccured, info.ExceptionMessage);
+                Assert.Equal(CashDrawerState.Closed, info.StartState);
+                Assert.Equal(CashDrawerState.Closed, info.EndState);
+                Assert.InRange(info.OpenDuration.Value, 1.8m, 3m);
+                Assert.Contains("<- kick \"Sezame, otev?i se!\"", device.Log);
+            }
+        }
+
+        [Fact]
+        public void Opening_async_reads_the_lid_open_without_waiting()
+        {
+            using (SerialDevice device = Drawer())
+            using (VirtuosCashDrawerDriver driver = new VirtuosCashDrawerDriver(new CashDrawerConfig() { Port = device.Port }))
+            {
+                Stopwatch watch = Stopwatch.StartNew();
                 CashDrawer_EventInfo info = driver.OpenDrawerAsync();
 
-                Assert.Equal("Sezame, otev?i se!", drawer.ReadTo("!") + "!");
-                // A pseudo-terminal has no carrier-detect line, so the lid's state can't be read.
-                Assert.Equal(CashDrawerState.Unknown, info.StartState);
-                Assert.Equal(CashDrawerState.Unknown, info.EndState);
-                Assert.False(info.ExceptionOccured);
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(2), watch.Elapsed.ToString());
+                Assert.False(info.ExceptionOccured, info.ExceptionMessage);
+                Assert.Equal(CashDrawerState.Closed, info.StartState);
+                Assert.Equal(CashDrawerState.Open, info.EndState);
+                Assert.Null(info.OpenDuration);
                 Assert.Equal(Environment.MachineName, info.WorkstationInfo.ComputerName);
                 Assert.Equal(Environment.UserName, info.WorkstationInfo.UserName);
             }
-            File.Delete("COM6.drawer");
         }
 
         [Theory]

@@ -13,7 +13,7 @@ namespace Devices
         {
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("usage: Devices csob | csob-udp ADDRESS [PORT] | ingenico | gsm [INBOX] [--option value ...]");
+                Console.Error.WriteLine("usage: Devices csob | csob-udp ADDRESS [PORT] | ingenico | gsm [INBOX] | drawer LIDFILE [--option value ...]");
                 return 2;
             }
 
@@ -42,6 +42,9 @@ namespace Devices
                     return 0;
                 case "gsm":
                     new GsmGate(positional.Count > 0 ? positional[0] : null).Run(input, output);
+                    return 0;
+                case "drawer":
+                    new CashDrawer(positional[0], options).Run(input);
                     return 0;
                 default:
                     Console.Error.WriteLine("unknown mode " + args[0]);
