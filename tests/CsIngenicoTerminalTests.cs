@@ -45,7 +45,7 @@ namespace Solnovio.FennoBex.Tests
                 Assert.Equal("203", result.Currency);
                 Assert.Equal(DateTime.Today, result.TransactionDateAndTime.Date);
                 Assert.Equal("5500XXXXXXXX0004", result.CardNumber);
-                Assert.Contains("<- RQV010000      00000000125000000000000020307REF-00100", _device.Log);
+                _device.AssertLogged("<- RQV010000      00000000125000000000000020307REF-00100");
             }
         }
 
@@ -56,8 +56,8 @@ namespace Solnovio.FennoBex.Tests
             {
                 Assert.Throws<ApplicationException>(() => terminal.DoPayment(1m, "12345678901234567"));
             }
-            Assert.Contains("<- NACK", _device.Log);
-            Assert.Contains("<- DLE EOT: transaction stopped by the register", _device.Log);
+            _device.AssertLogged("<- NACK");
+            _device.AssertLogged("<- DLE EOT: transaction stopped by the register");
         }
 
         [Fact]

@@ -171,7 +171,7 @@ namespace Solnovio.FennoBex.Tests
                 Assert.Equal("SERIAL01", result.TerminalId);
                 Assert.Equal("411111******1111", result.CardNumber);
                 // The serial path sends the data's CRC-16, which the stand-in checks.
-                Assert.Contains("|B4210|E203|S99|T00", device.Log);
+                device.AssertLogged("|B4210|E203|S99|T00");
                 Assert.DoesNotContain("does not match", device.Log);
             }
         }

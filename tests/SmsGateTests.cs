@@ -52,8 +52,8 @@ namespace Solnovio.FennoBex.Tests
                 Assert.Equal(new[] { "Pay \0 5\u0002 to a\u0011b", new string('x', 160), "tail" }, sent.OrderBy(m => m.Index).Select(m => m.Text));
                 Assert.EndsWith(">Pay @ 5$ to a_b</sms>", sent.Single(m => m.Text.StartsWith("Pay")).ToXml());
             }
-            Assert.Contains("<- AT+CMGS=\"+420777123456\",145", _device.Log);
-            Assert.Contains("<- AT+CMGS=\"777123456\",129", _device.Log);
+            _device.AssertLogged("<- AT+CMGS=\"+420777123456\",145");
+            _device.AssertLogged("<- AT+CMGS=\"777123456\",129");
         }
 
         [Fact]
@@ -67,8 +67,8 @@ namespace Solnovio.FennoBex.Tests
                 var sent = gate.GetShortMessages(SmsStatus.Sent).OrderBy(m => m.Index).ToList();
                 Assert.Equal(new[] { text.Substring(0, 70), text.Substring(70) }, sent.Select(m => m.Text));
             }
-            Assert.Contains("<- AT+CSMP=17,167,0,8", _device.Log);
-            Assert.Contains("\r\n0050015900ED006C", _device.Log.Replace("\\r\\n", "\r\n"));
+            _device.AssertLogged("<- AT+CSMP=17,167,0,8");
+            _device.AssertLogged("\\r\\n0050015900ED006C");
         }
 
         [Fact]

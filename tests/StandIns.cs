@@ -53,6 +53,17 @@ namespace Solnovio.FennoBex.Tests
             get { lock (_log) return _log.ToString(); }
         }
 
+        /// <summary>
+        /// Asserts that the stand-in logs text within five seconds; its standard error comes
+        /// through socat after what it sent on the line.
+        /// </summary>
+        public void AssertLogged(string text)
+        {
+            for (int i = 0; i < 50 && !Log.Contains(text); i++)
+                Thread.Sleep(100);
+            Assert.Contains(text, Log);
+        }
+
         public void Dispose()
         {
             _socat.Kill(true);

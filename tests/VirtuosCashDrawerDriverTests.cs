@@ -34,7 +34,7 @@ namespace Solnovio.FennoBex.Tests
                 Assert.Equal(CashDrawerState.Closed, info.StartState);
                 Assert.Equal(CashDrawerState.Closed, info.EndState);
                 Assert.InRange(info.OpenDuration.Value, 1.8m, 3m);
-                Assert.Contains("<- kick \"Sezame, otev?i se!\"", device.Log);
+                device.AssertLogged("<- kick \"Sezame, otev?i se!\"");
             }
         }
 
