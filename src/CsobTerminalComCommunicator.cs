@@ -386,12 +386,12 @@ namespace Solnovio.FennoBex
         {
           resMsg = null;
           WriteLog(ex.Message, LogEntryType.Error);
-          // Passivation itself runs through this method with type "81". Skipping passivation for
-          // "81" is what stops TryPassivate from calling itself again on a format error in its own
-          // exchange.
-          if (transactionType != "81") // we dont want to passivate just after passivate
-            TryPassivate(transactionType, out resMsg);  //passivate
-          throw ex;
+          // Passivation and the last-transaction request run through this method with types "81"
+          // and "82", and TryPassivate calls both, so neither passivates again on a format error in
+          // its own exchange. Otherwise resMsg holds the result that passivation recovered, and the
+          // loop ends with it.
+          if (transactionType == "81" || transactionType == "82" || TryPassivate(transactionType, out resMsg))
+            throw ex;
         }
         tryCount--;
       }
@@ -401,10 +401,10 @@ namespace Solnovio.FennoBex
       //no message received after three times - passivate
       if (resMsg == null)
       {
-        // For "81" the method must not passivate again, so it gives up at once. Otherwise
+        // For "81" and "82" the method must not passivate again, so it gives up at once. Otherwise
         // TryPassivate returns true when it found nothing to recover, and false with resMsg set
         // when the terminal handed back the pending transaction's result.
-        if (transactionType == "81" || TryPassivate(transactionType, out resMsg))
+        if (transactionType == "81" || transactionType == "82" || TryPassivate(transactionType, out resMsg))
           throw new FenraRenTimeOutException("No valid confirmation message from POS.");
 
         ValidateRecievedMessage(resMsg, responseProtocolType);
@@ -416,6 +416,7 @@ namespace Solnovio.FennoBex
         if (resMsg.Header.DataLength > 0)
         {
           ValidateRecievedMessage(resMsg, responseProtocolType);
+          CheckMessageMandatoryDataFields(resMsg, responseMandatoryDataFields);
           messageAllreadyReceived = true;
         }
       }
@@ -483,7 +484,7 @@ namespace Solnovio.FennoBex
             // Here a format error ends the wait only when passivation is not allowed, or when it
             // found nothing to recover. Otherwise resMsg holds the recovered result and the loop
             // exits because it is non-null.
-            if (transactionType == "81" || TryPassivate(transactionType, out resMsg))
+            if (transactionType == "81" || transactionType == "82" || TryPassivate(transactionType, out resMsg))
               throw ex;
           }
 
@@ -717,9 +718,10 @@ namespace Solnovio.FennoBex
         {
           //Heavy network traffic can lead to message corruption
           var lastTras = GetLastTransaction();
-          // Cancellation recovery matches on field F alone, because the reference sent as F is the
-          // only key the request carries.
+          // Cancellation recovery matches the transaction type and field F, because the reference
+          // sent as F is the only key the request carries.
           if (lastTras.Header.DataLength > 0
+              && lastTras.Data["T"].Value == cancellationTransactionType
               && lastTras.Data.ContainsKey("F") && lastTras.Data["F"].Value == referenceNo)
             return GetTransactionResult_Cancellation(lastTras);
           else
@@ -789,8 +791,10 @@ namespace Solnovio.FennoBex
         {
           //Heavy network traffic can lead to message corruption
           var lastTras = GetLastTransaction();
-          // Refund requests carry no variable symbol, so recovery matches on the amount alone.
+          // Refund requests carry no variable symbol, so recovery matches the transaction type and
+          // the amount.
           if (lastTras.Header.DataLength > 0
+            && lastTras.Data["T"].Value == refundTransactionType
             && lastTras.Data.ContainsKey("B") && lastTras.Data["B"].Value == csobAmount)
             return GetTransactionResult_Refund(lastTras);
           else
@@ -871,8 +875,9 @@ namespace Solnovio.FennoBex
           //Heavy network traffic can lead to message corruption
           //just check that we are not passive
           var lastTras = GetLastTransaction();
-          // Totals carry no key to match on, so any last transaction with data is accepted.
-          if (lastTras.Header.DataLength > 0)
+          // Totals carry no key to match on, so a last transaction of the totals type is accepted.
+          if (lastTras.Header.DataLength > 0
+            && lastTras.Data["T"].Value == totalTransactionType)
             return GetTransactionResult_Total(lastTras);
           else
             // Throw original error because this is actually what caused this.
@@ -919,7 +924,8 @@ namespace Solnovio.FennoBex
           //Heavy network traffic can lead to message corruption
           //just check that we are not passive
           var lastTras = GetLastTransaction();
-          if (lastTras.Header.DataLength > 0)
+          if (lastTras.Header.DataLength > 0
+            && lastTras.Data["T"].Value == TMS_TransactionType)
             return GetTransactionResult_TMSCall(lastTras);
           else
             // Throw original error because this is actually what caused this.

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Solnovio.FennoBex.Tests
@@ -173,6 +174,47 @@ namespace Solnovio.FennoBex.Tests
                 // The serial path sends the data's CRC-16, which the stand-in checks.
                 device.AssertLogged("|B4210|E203|S99|T00");
                 Assert.DoesNotContain("does not match", device.Log);
+            }
+        }
+
+        [Fact]
+        public void Timed_out_transactions_are_not_taken_from_the_last_payment()
+        {
+            using (SerialDevice device = SerialDevice.StandIn("COM9", "csob --silent 04+10+60+90"))
+            using (CsobTerminalComCommunicator terminal = new CsobTerminalComCommunicator(device.Port))
+            {
+                string authCode = terminal.DoPayment(12.00m, "501").AuthCode;
+
+                Assert.Throws<FenraRenTimeOutException>(() => terminal.DoRefund(12.00m));
+                Assert.Throws<FenraRenTimeOutException>(() => terminal.DoCancellation(12.00m, authCode));
+                Assert.Throws<FenraRenTimeOutException>(() => terminal.DoTotal());
+                Assert.Throws<FenraRenTimeOutException>(() => terminal.DoTMSCall());
+            }
+        }
+
+        [Fact]
+        public void Refund_with_a_garbled_answer_is_recovered_by_passivation()
+        {
+            using (SerialDevice device = SerialDevice.StandIn("COM9", "csob --garble 04"))
+            using (CsobTerminalComCommunicator terminal = new CsobTerminalComCommunicator(device.Port))
+            {
+                CardTransactionResult result = terminal.DoRefund(3.25m);
+
+                Assert.Equal(CardTransactionResultCode.OK, result.ResultCode);
+                Assert.Equal("Refund approved", result.ResponseMessage);
+            }
+        }
+
+        [Fact]
+        public void Unanswered_last_transaction_request_ends_in_a_timeout()
+        {
+            using (SerialDevice device = SerialDevice.StandIn("COM9", "csob --silent 60+82"))
+            using (CsobTerminalComCommunicator terminal = new CsobTerminalComCommunicator(device.Port))
+            {
+                Task<CardTransactionResult> total = Task.Run(() => terminal.DoTotal());
+
+                Assert.True(Task.WaitAny(new Task[] { total }, TimeSpan.FromSeconds(120)) == 0, "passivation and the last-transaction request kept calling each other");
+                Assert.IsType<FenraRenTimeOutException>(total.Exception.InnerException);
             }
         }
     }
