@@ -45,22 +45,31 @@ namespace Solnovio.FennoBex
         {
             // otevreni sesitu, zpracovani vsech listu a ulozeni
             ExcelApplication excel = new ExcelApplication();
-            excel.OpenWorkbook(_fileName);
-            // Every sheet is filled from the same master and entries tables.
-            foreach (string sheetName in excel.GetSheetNames())
+            try
             {
-                // zpracovani header castu
-                this.FillValuesToExcelSheet_Header((Worksheet)excel.workbook.Worksheets[sheetName], _activeCols, _activeRows);
-
-                if (_entriesTable != null)
+                excel.OpenWorkbook(_fileName);
+                // Every sheet is filled from the same master and entries tables.
+                foreach (string sheetName in excel.GetSheetNames())
                 {
-                    // zpracovani entries castu
-                    this.FillValuesToExcelSheet_Entries((Worksheet)excel.workbook.Worksheets[sheetName], _activeCols, _activeRows);
+                    // zpracovani header castu
+                    this.FillValuesToExcelSheet_Header((Worksheet)excel.workbook.Worksheets[sheetName], _activeCols, _activeRows);
+
+                    if (_entriesTable != null)
+                    {
+                        // zpracovani entries castu
+                        this.FillValuesToExcelSheet_Entries((Worksheet)excel.workbook.Worksheets[sheetName], _activeCols, _activeRows);
+                    }
                 }
+                // The second argument makes the close save the workbook back to _fileName.
+                excel.CloseWorkbook(_fileName, true);
             }
-            // The second argument makes the close save the workbook back to _fileName.
-            excel.CloseWorkbook(_fileName, true);
-            excel.QuitExcel();
+            finally
+            {
+                // After an error the workbook is closed unsaved; Excel quits either way.
+                if (excel.workbook != null)
+                    excel.CloseWorkbook(_fileName, false);
+                excel.QuitExcel();
+            }
         }
 
         private void FillValuesToExcelSheet_Header(Worksheet sheet, int activeCols, int activeRows)
@@ -97,8 +106,7 @@ namespace Solnovio.FennoBex
             for (int iRow = 1; iRow <= activeRows; iRow++)
             {
                 // Only the first row holding a complete item placeholder is expanded. Item
-                // placeholders in any later row are filled from the entries with the same row
-                // offset, not copied.
+                // placeholders in any later row are left as they are.
                 if (firstFoundRowPossition != 0) break;
                 for (int iCol = 1; iCol <= activeCols; iCol++)
                 {
@@ -142,7 +150,7 @@ namespace Solnovio.FennoBex
                 } // end for
 
                 // vyplni hodnoty do entries sekce
-                for (int iRow = firstFoundRowPossition; iRow <= (firstFoundRowPossition + returnedRows); iRow++)
+                for (int iRow = firstFoundRowPossition; iRow < (firstFoundRowPossition + returnedRows); iRow++)
                 {
                     for (int iCol = 1; iCol <= activeCols; iCol++)
                     {

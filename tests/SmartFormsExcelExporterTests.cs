@@ -26,6 +26,7 @@ namespace Solnovio.FennoBex.Tests
                 invoice.Cell(4, 3).Value = "[:polozka.Name:]";
                 invoice.Cell(4, 1).Style.Fill.BackgroundColor = XLColor.Yellow;
                 invoice.Cell(5, 1).Value = "Sum";
+                invoice.Cell(5, 2).Value = "[:polozka.Name:]";
                 invoice.Cell(1, 5).Value = "[:hlavicka.No:]";
                 workbook.AddWorksheet("Copy").Cell(2, 2).Value = "[:hlavicka.Issued:]";
                 workbook.SaveAs(_file);
@@ -85,6 +86,7 @@ namespace Solnovio.FennoBex.Tests
                 Assert.Equal("Washer", invoice.Cell(6, 3).GetString());
                 Assert.Equal(XLColor.Yellow, invoice.Cell(4, 1).Style.Fill.BackgroundColor);
                 Assert.Equal("Sum", invoice.Cell(7, 1).GetString());
+                Assert.Equal("[:polozka.Name:]", invoice.Cell(7, 2).GetString());
                 Assert.Equal("[:hlavicka.No:]", invoice.Cell(1, 5).GetString());
                 Assert.Equal("14.12.2026 09:05", workbook.Worksheet("Copy").Cell(2, 2).GetString());
             }
@@ -108,8 +110,10 @@ namespace Solnovio.FennoBex.Tests
             DataTable entries = Entries();
             entries.Columns.Remove("Name");
             entries.Rows.Add(1, DateTime.Now);
+            int running = Microsoft.Office.Interop.Excel.ApplicationClass.Running;
 
             Assert.Throws<FenraRenTunnelException>(() => new SmartFormsExcelExporter(_file, 3, 5, Master(), Xml(entries)).Run());
+            Assert.Equal(running, Microsoft.Office.Interop.Excel.ApplicationClass.Running);
         }
     }
 }

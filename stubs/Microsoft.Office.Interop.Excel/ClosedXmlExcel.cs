@@ -16,6 +16,16 @@ namespace Microsoft.Office.Interop.Excel
   {
     private readonly List<WorkbookClass> _openWorkbooks = new List<WorkbookClass>();
 
+    /// <summary>
+    /// The instances made and not quit yet: the Excel processes that would still be running.
+    /// </summary>
+    public static int Running;
+
+    public ApplicationClass()
+    {
+      Running++;
+    }
+
     public Workbooks Workbooks
     {
       get { return this; }
@@ -35,6 +45,7 @@ namespace Microsoft.Office.Interop.Excel
     {
       foreach (WorkbookClass workbook in _openWorkbooks.ToList())
         workbook.Close(false, Missing.Value);
+      Running--;
     }
   }
 
