@@ -73,31 +73,41 @@ namespace Solnovio.FennoBex
 
             this._port.Open();
 
-            // A bare "AT" checks that the modem answers; the echoed command is removed, so a
-            // working modem leaves exactly "OK".
-            string response = sendAtCommandAndGetResponse(string.Empty);
-            if (response != "OK")
-                throw new ApplicationException(
-                    string.Format("The communication with GSM gate could not be verified.\r\nThe AT response is: {0}", response)
-                    );
+            try
+            {
+                // A bare "AT" checks that the modem answers; the echoed command is removed, so a
+                // working modem leaves exactly "OK".
+                string response = sendAtCommandAndGetResponse(string.Empty);
+                if (response != "OK")
+                    throw new ApplicationException(
+                        string.Format("The communication with GSM gate could not be verified.\r\nThe AT response is: {0}", response)
+                        );
 
-            // For example Text mode sends "AT+CMGF=1".
-            response = sendAtCommandAndGetResponse("+CMGF", ((byte)_config.CommunicationMode).ToString());
-            if (response != "OK")
-                throw new ApplicationException(string.Format(
-                    "Could not set the desired mode {0}.\r\nResponse from gate: {1}",
-                    _config.CommunicationMode, response
-                    ));
+                // For example Text mode sends "AT+CMGF=1".
+                response = sendAtCommandAndGetResponse("+CMGF", ((byte)_config.CommunicationMode).ToString());
+                if (response != "OK")
+                    throw new ApplicationException(string.Format(
+                        "Could not set the desired mode {0}.\r\nResponse from gate: {1}",
+                        _config.CommunicationMode, response
+                        ));
 
-            string dcsValue = this._config.SmsEncoding == SmsEncoding.Unicode ? "8" : "0";
-            // The fourth AT+CSMP value is the data coding scheme: 8 selects UCS2 and 0 the default
-            // 7-bit alphabet, and it must agree with how getMessageAsByteArray encodes the text.
-            response = sendAtCommandAndGetResponse("+CSMP", "17", "167", "0", dcsValue);
-            if(response != "OK")
-                throw new ApplicationException(string.Format(
-                    "Could not set the desired encoding {0}.\r\nResponse from gate: {1}",
-                    _config.SmsEncoding, response
-                    ));
+                string dcsValue = this._config.SmsEncoding == SmsEncoding.Unicode ? "8" : "0";
+                // The fourth AT+CSMP value is the data coding scheme: 8 selects UCS2 and 0 the default
+                // 7-bit alphabet, and it must agree with how getMessageAsByteArray encodes the text.
+                response = sendAtCommandAndGetResponse("+CSMP", "17", "167", "0", dcsValue);
+                if(response != "OK")
+                    throw new ApplicationException(string.Format(
+                        "Could not set the desired encoding {0}.\r\nResponse from gate: {1}",
+                        _config.SmsEncoding, response
+                        ));
+            }
+            catch
+            {
+                // A failed check leaves the constructor with no object to dispose, so the port is
+                // closed here.
+                this._port.Close();
+                throw;
+            }
         }
 
         /// <summary>
@@ -376,7 +386,7 @@ namespace Solnovio.FennoBex
                 // The loop skips blank lines and echoes until the +CMGS result or an error
                 // arrives.
                 while (!response.StartsWith("+CMGS") && !response.StartsWith("+CMS") &&
-                       !response.StartsWith("ERROR") && waitingTime.Milliseconds < _readTimeOut)
+                       !response.StartsWith("ERROR") && (waitingTime = DateTime.Now - startDateTime).TotalMilliseconds < _readTimeOut)
                     response = readLineFromPortActive();
 
                 if (response.StartsWith("+CMGS"))
@@ -447,7 +457,7 @@ namespace Solnovio.FennoBex
             TimeSpan waitingTime = DateTime.Now - startDateTime;
             try
             {
-                while (!response.StartsWith("OK") && waitingTime.Milliseconds < _readTimeOut)
+                while (!response.StartsWith("OK") && (waitingTime = DateTime.Now - startDateTime).TotalMilliseconds < _readTimeOut)
                 {
                     if (response.StartsWith("+CMGL"))
                     {

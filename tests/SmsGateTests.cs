@@ -100,6 +100,18 @@ namespace Solnovio.FennoBex.Tests
             }
         }
 
+        [Fact]
+        public void Gate_that_only_echoes_is_refused_and_its_port_closed()
+        {
+            using (SerialDevice loopback = new SerialDevice("COM5", "EXEC:cat"))
+            {
+                string line = new FileInfo(loopback.Port).ResolveLinkTarget(true).FullName;
+
+                Assert.Throws<ApplicationException>(() => new SmsGateCommunicator(loopback.Port));
+                Assert.DoesNotContain(line, Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget));
+            }
+        }
+
         [Theory]
         [InlineData(1, new[] { 2, 3 })]
         [InlineData(0, new[] { 1, 2, 3 })]
