@@ -378,10 +378,11 @@ namespace Solnovio.FennoBex
             result.CardType = ((CardType)System.Convert.ToInt32(msg3.Substring(18, 2))).ToString();
             result.SystemTraceNo = msg3.Substring(20, 6);
             result.AuthCode = msg3.Substring(26, 6);
-            // The date uses a numeric exact pattern, so the culture has no effect on digits.
+            // The date is read with the invariant culture, so its years are Gregorian whatever the
+            // current culture's calendar.
             result.TransactionDateAndTime = DateTime.ParseExact(msg3.Substring(32, 14),
                                                                 "yyyyMMddHHmmss",
-                                                                System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat);
+                                                                System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat);
             result.TransactionAmount = decimal.Parse(msg3.Substring(46, 12)) / 100;
             result.CashBackAmount = decimal.Parse(msg3.Substring(58, 12)) / 100;
             result.Currency = msg3.Substring(70, 3);
