@@ -535,8 +535,9 @@ namespace Solnovio.FennoBex
       {
         passiResp = GetLastTransaction();
 
-        // T=82 means the last-transaction request returned stored transaction data rather than an
-        // empty echo.
+        // Only a reply that still carries T=82 is taken as the result here. A reply carrying a
+        // stored transaction's own type leaves the recovery to the callers, which match it on the
+        // type and their keys.
         if (passiResp.Data["T"].Value == "82")
         {
           origResponse = passiResp;
