@@ -17,7 +17,7 @@ namespace Solnovio.FennoBex
     protected IPEndPoint _epSend;
     protected IPEndPoint _epReceive;
     protected int _portNumber = 33333;
-    private ushort _defaultCRC = 42405;
+    private ushort _defaultCRC = KbTerminalMessage.NoCRC;
 
     public CsobTerminalComCommunicator(string comAddress)
       : base(comAddress)
@@ -574,11 +574,10 @@ namespace Solnovio.FennoBex
       // Asks the terminal (T=82) for its most recent transaction. Callers use it after a timeout
       // or a corrupted reply, to find out whether the operation actually went through.
       WriteLog("Getting last transaction ...", LogEntryType.Warning);
-      KbTerminalMessage passivate = new KbTerminalMessage(null, DateTime.Now.ToString("yyMMddHHmmss"), "B1", "01", _defaultCRC);
-      passivate.AddDataField("T", "82");
+      KbTerminalMessage lastTransactionMsg = new KbTerminalMessage(null, DateTime.Now.ToString("yyMMddHHmmss"), "B1", "01", _defaultCRC);
+      lastTransactionMsg.AddDataField("T", "82");
       //"82"= "BF"+"T"+"2"+"82"
-      var lastTrans = SendMessageAndGetResponse_Full(passivate, "82", "B2", null, new string[] { "R", "T" });
-      return lastTrans;
+      return SendMessageAndGetResponse_Full(lastTransactionMsg, "82", "B2", null, new string[] { "R", "T" });
     }
   
 
@@ -1047,7 +1046,7 @@ namespace Solnovio.FennoBex
     }
     #endregion Utilities
 
-    protected override void ValidateRecievedMessage(KbTerminalMessage msgData, string protocolType, string variabl)
+    protected override void ValidateRecievedMessage(KbTerminalMessage msgData, string protocolType, string variableSymbol)
     {
       if (msgData.Header.ProtocolType != protocolType
         && msgData.Header.ProtocolType != String.Format("{0}0", protocolType.Substring(0, 1)))
@@ -1064,7 +1063,7 @@ namespace Solnovio.FennoBex
         // instead of "S".
         string vsName = protocolType.StartsWith("S") ? "9S" : "S";
         if (!msgData.Data.ContainsKey(vsName)
-          || msgData.Data[vsName].Value != variabl)
+          || msgData.Data[vsName].Value != variableSymbol)
           throw new CsobTerminalMessageFormatException(ResponseErrorCodes.ErrorInMessageFormat, "Wrong variable symbol (9S)!");
       }
     }
@@ -1083,14 +1082,14 @@ namespace Solnovio.FennoBex
       // The token request has no caller reference, so the timestamp makes a unique variable
       // symbol. For example, "TOK250131142005" must come back unchanged in 9S.
       string varSymb = $"TOK{qRequestDateTime}";
-      var tmsMsg = new KbTerminalMessage(null, qRequestDateTime, "S1", "01", _defaultCRC);
+      var tokenMsg = new KbTerminalMessage(null, qRequestDateTime, "S1", "01", _defaultCRC);
       // T=28 asks for a card token without charging. It uses the S1/S2 protocol pair instead of
       // B1/B2.
-      tmsMsg.AddDataField("T", "28");
-      tmsMsg.AddDataField("9S", varSymb);
+      tokenMsg.AddDataField("T", "28");
+      tokenMsg.AddDataField("9S", varSymb);
 
-      KbTerminalMessage tmsResp = SendMessageAndGetResponse_Full(tmsMsg, "28", "S2", varSymb, new string[] { "P", "R", "9S" });
-      return GetTransactionResult_Token(tmsResp);
+      KbTerminalMessage tokenResp = SendMessageAndGetResponse_Full(tokenMsg, "28", "S2", varSymb, new string[] { "P", "R", "9S" });
+      return GetTransactionResult_Token(tokenResp);
     }
 
     public void CheckTerminalReady()

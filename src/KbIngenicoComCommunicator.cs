@@ -128,7 +128,7 @@ namespace Solnovio.FennoBex
             }
         }
 
-        protected abstract void ValidateRecievedMessage(KbTerminalMessage msgData, string protocolType, string variabl);
+        protected abstract void ValidateRecievedMessage(KbTerminalMessage msgData, string protocolType, string variableSymbol);
 
         protected abstract CardTransactionResult GetTransactionResult_Payment(KbTerminalMessage msgInfo);
 
