@@ -267,9 +267,8 @@ namespace Solnovio.FennoBex
         {
             if (cardNumber.Length < 8)
                 return cardNumber;
-            string x = "XXXXXXXXXXXXXXXXXXXX";
-            string masked = cardNumber.Substring(0, 4) + x.Substring(0, cardNumber.Length - 8) + cardNumber.Substring(cardNumber.Length - 4, 4);
-            return masked;
+            string mask = "XXXXXXXXXXXXXXXXXXXX";
+            return cardNumber.Substring(0, 4) + mask.Substring(0, cardNumber.Length - 8) + cardNumber.Substring(cardNumber.Length - 4, 4);
         }
     }
 }

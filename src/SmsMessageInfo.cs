@@ -112,7 +112,7 @@ namespace Solnovio.FennoBex
                         break;
                 }
                 // CR and LF are skipped here, so multi-line texts keep their layout in the XML.
-                if(i != (byte)('\r') && i!= (byte)('\n'))
+                if(i != '\r' && i!= '\n')
                     res = res.Replace(Convert.ToChar(i), replaceWith);
             }
 
